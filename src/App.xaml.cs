@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Resources;
 using Microsoft.Win32;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using IxriTro.Linking;
 using IxriTro.Signaling;
 using IxriTro.Updates;
@@ -63,6 +63,9 @@ namespace IxriTro
 
             _tray = (TaskbarIcon)FindResource("TrayIcon");
             _tray.Icon = LoadTrayIcon();
+            // An icon declared in resources is only created on request; false keeps Windows from
+            // putting an agent that streams the screen into Efficiency Mode.
+            _tray.ForceCreate(false);
 
             _identity = AgentIdentity.Load();
             _signaling = new SignalingClient(_identity);
@@ -161,6 +164,15 @@ namespace IxriTro
             catch (Exception ex) { AgentLog.Write("Tray icon could not be loaded: " + ex.Message); }
             // Also reached when the resource stream is absent (info is null).
             return System.Drawing.SystemIcons.Application;
+        }
+
+        /// <summary>Shows the agent's state in the tray tooltip: the version, the signaling
+        /// status and, when linked, whom this PC is linked to.</summary>
+        private void UpdateTray()
+        {
+            var text = $"Ixreto Connect Agent {Version}\n{_signaling.Status}";
+            if (_identity.IsLinked) text += $"\nLinked to {_identity.EmployeeName}";
+            _tray.ToolTipText = text;
         }
 
         public static void OpenPortal()
