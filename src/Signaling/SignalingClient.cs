@@ -527,7 +527,7 @@ public class SignalingClient
 
     /// <summary>This computer's displays, as seen from the user's session, and an
     /// empty list rather than an error if they cannot be enquired.</summary>
-    private static List<IxriTro.Displays.DisplayInfo> SafeDisplays()
+    internal static List<IxriTro.Displays.DisplayInfo> SafeDisplays()
     {
         try
         {

@@ -1,5 +1,5 @@
 using System.Text;
-using IxriTro.Displays;
+using IxriTro.Signaling;
 using IxriTro.Streaming;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -95,7 +95,7 @@ public sealed class WebRTCController : IDisposable
 
     public WebRTCController()
     {
-        var displays = SafeDisplays();
+        var displays = SignalingClient.SafeDisplays();
         _activeDisplayId = (displays.FirstOrDefault(d => d.IsPrimary) ?? displays.FirstOrDefault())?.Id;
     }
 
@@ -336,7 +336,7 @@ public sealed class WebRTCController : IDisposable
     private bool ApplyMouse(JObject message)
     {
         var id = ActiveDisplayId;
-        var display = SafeDisplays().FirstOrDefault(d => d.Id == id);
+        var display = SignalingClient.SafeDisplays().FirstOrDefault(d => d.Id == id);
         if (display == null) return true;
         return RemoteInput.Mouse(display, message["action"]?.ToString(),
             message["x"]?.ToObject<double>() ?? 0, message["y"]?.ToObject<double>() ?? 0,
@@ -353,7 +353,7 @@ public sealed class WebRTCController : IDisposable
             return;
         }
 
-        if (string.IsNullOrEmpty(id) || SafeDisplays().All(d => d.Id != id))
+        if (string.IsNullOrEmpty(id) || SignalingClient.SafeDisplays().All(d => d.Id != id))
         {
             AgentLog.Write("[WebRTC] The viewer asked for an unknown display: " + id);
             return;
@@ -390,7 +390,7 @@ public sealed class WebRTCController : IDisposable
         var message = new JObject
         {
             ["type"] = "displays",
-            ["displays"] = new JArray(SafeDisplays().Select(d => new JObject
+            ["displays"] = new JArray(SignalingClient.SafeDisplays().Select(d => new JObject
             {
                 ["id"] = d.Id,
                 ["primary"] = d.IsPrimary,
@@ -408,20 +408,6 @@ public sealed class WebRTCController : IDisposable
         catch (Exception ex)
         {
             AgentLog.Write("[WebRTC] Could not tell the viewer about the displays: " + ex.Message);
-        }
-    }
-
-    /// <summary>This computer's displays, or none when they cannot be enquired (as off Windows).</summary>
-    private static List<DisplayInfo> SafeDisplays()
-    {
-        try
-        {
-            return DisplayManager.GetDisplays() ?? new List<DisplayInfo>();
-        }
-        catch (Exception ex)
-        {
-            AgentLog.Write("[WebRTC] Displays unavailable: " + ex.Message);
-            return new List<DisplayInfo>();
         }
     }
 }
