@@ -61,12 +61,12 @@ public sealed class ConnectionPanel : Window
     private static string PositionFile =>
         Path.Combine(AgentEnvironment.RoamingDir, "panel-position.txt");
 
-    private static readonly Brush Accent = new SolidColorBrush(Color.FromRgb(0x18, 0xE1, 0xD2));
-    private static readonly Brush PanelBg = new SolidColorBrush(Color.FromRgb(0x0D, 0x11, 0x17));
+    internal static readonly Brush Accent = new SolidColorBrush(Color.FromRgb(0x18, 0xE1, 0xD2));
+    internal static readonly Brush PanelBg = new SolidColorBrush(Color.FromRgb(0x0D, 0x11, 0x17));
     private static readonly Brush RowBg = new SolidColorBrush(Color.FromRgb(0x16, 0x1B, 0x22));
     private static readonly Brush Danger = new SolidColorBrush(Color.FromRgb(0xF8, 0x51, 0x49));
-    private static readonly Brush TextBrush = new SolidColorBrush(Color.FromRgb(0xE6, 0xED, 0xF3));
-    private static readonly Brush MutedBrush = new SolidColorBrush(Color.FromRgb(0x7D, 0x85, 0x90));
+    internal static readonly Brush TextBrush = new SolidColorBrush(Color.FromRgb(0xE6, 0xED, 0xF3));
+    internal static readonly Brush MutedBrush = new SolidColorBrush(Color.FromRgb(0x7D, 0x85, 0x90));
 
     /// <summary>Fired when the user asks to end a connection.</summary>
     public event Action<string>? EndRequested;

@@ -16,11 +16,6 @@ public sealed class MessageAlertWindow : Window
 {
     private const double AlertWidth = 320, AlertHeight = 72, Gap = 8;
 
-    private static readonly Brush Accent = new SolidColorBrush(Color.FromRgb(0x18, 0xE1, 0xD2));
-    private static readonly Brush PanelBg = new SolidColorBrush(Color.FromRgb(0x0D, 0x11, 0x17));
-    private static readonly Brush TextBrush = new SolidColorBrush(Color.FromRgb(0xE6, 0xED, 0xF3));
-    private static readonly Brush MutedBrush = new SolidColorBrush(Color.FromRgb(0x7D, 0x85, 0x90));
-
     /// <summary>
     /// The open alerts by room id. SignalingClient calls every member on the UI
     /// thread and windows close there too, so this needs no lock.
@@ -82,13 +77,13 @@ public sealed class MessageAlertWindow : Window
         var logo = new Image { Width = 28, Height = 28, Stretch = Stretch.Uniform, Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center };
         try { logo.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Resources/logo.png")); } catch { }
 
-        _title = new TextBlock { Foreground = TextBrush, FontWeight = FontWeights.Bold, FontSize = 13, TextTrimming = TextTrimming.CharacterEllipsis };
-        var hint = new TextBlock { Text = "Click to open Ixreto Connect", Foreground = MutedBrush, FontSize = 11, Margin = new Thickness(0, 3, 0, 0) };
+        _title = new TextBlock { Foreground = ConnectionPanel.TextBrush, FontWeight = FontWeights.Bold, FontSize = 13, TextTrimming = TextTrimming.CharacterEllipsis };
+        var hint = new TextBlock { Text = "Click to open Ixreto Connect", Foreground = ConnectionPanel.MutedBrush, FontSize = 11, Margin = new Thickness(0, 3, 0, 0) };
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { _title, hint } };
 
         var body = new Border
         {
-            Background = PanelBg, BorderBrush = Accent, BorderThickness = new Thickness(1),
+            Background = ConnectionPanel.PanelBg, BorderBrush = ConnectionPanel.Accent, BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(10), Padding = new Thickness(14, 10, 14, 10), Cursor = Cursors.Hand,
             Child = new DockPanel { Children = { logo, text } },
         };
