@@ -1,14 +1,7 @@
-using System.Text;
-
 namespace IxriTro.Tests;
 
 public class AgentIdentityTests : DataDirTest
 {
-    private static string Segment(string json) =>
-        Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-    private static string Key(string payload) => Segment("{\"alg\":\"none\"}") + "." + Segment(payload) + ".sig";
-
     [Fact]
     public void An_agent_key_is_decoded_and_other_keys_are_refused()
     {

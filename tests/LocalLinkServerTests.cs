@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using IxriTro.Linking;
 using Newtonsoft.Json.Linq;
@@ -16,10 +15,7 @@ public class LocalLinkServerTests : DataDirTest
 
     public LocalLinkServerTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = FreePort();
         Environment.SetEnvironmentVariable("IXRETO_AGENT_LINK_PORT", port.ToString());
         _base = $"http://localhost:{port}";
 
@@ -38,9 +34,6 @@ public class LocalLinkServerTests : DataDirTest
         Environment.SetEnvironmentVariable("IXRETO_AGENT_LINK_PORT", null);
         base.Dispose();
     }
-
-    private static string Segment(string json) =>
-        Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     private async Task<HttpResponseMessage> Send(HttpMethod method, string path, string? origin, string? body = null)
     {
@@ -66,8 +59,8 @@ public class LocalLinkServerTests : DataDirTest
     [Fact]
     public async Task Keys_that_are_not_agent_keys_or_come_without_an_origin_get_400_and_leave_the_PC_unlinked()
     {
-        var userKey = Segment("{}") + "." + Segment("{\"typ\":\"user\",\"sub\":\"e-7\"}") + ".sig";
-        var agentKey = Segment("{}") + "." + Segment("{\"typ\":\"agent\",\"sub\":\"e-7\"}") + ".sig";
+        var userKey = Key("{\"typ\":\"user\",\"sub\":\"e-7\"}");
+        var agentKey = Key("{\"typ\":\"agent\",\"sub\":\"e-7\"}");
         foreach (var (key, origin) in new[] { (userKey, Portal), ("a.!!!.b", Portal), (agentKey, (string?)null) })
         {
             var response = await Send(HttpMethod.Post, "/link", origin, new JObject { ["token"] = key }.ToString());

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using IxriTro.Updates;
@@ -18,10 +17,7 @@ public class SignedWebSourceTests : DataDirTest
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var signature = Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(signedFeed), HashAlgorithmName.SHA256));
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = FreePort();
         using var http = new HttpListener();
         http.Prefixes.Add($"http://localhost:{port}/agent-updates/");
         http.Start();
