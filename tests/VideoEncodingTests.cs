@@ -15,6 +15,12 @@ public class VideoEncodingTests : DataDirTest
         Assert.Equal(VideoCodecsEnum.VP8, encoder.Codec);
         var bgra = new byte[64 * 32 * 4];
         Array.Fill(bgra, (byte)200);
-        Assert.NotEmpty(encoder.Encode(64, 32, bgra));
+        var frame = encoder.Encode(64, 32, bgra);
+        // A VP8 key frame (RFC 6386, 9.1): the frame tag's lowest bit 0, the start code, then the
+        // width and height, 14 bits each, little-endian.
+        Assert.Equal(0, frame[0] & 1);
+        Assert.Equal(new byte[] { 0x9d, 0x01, 0x2a }, frame[3..6]);
+        Assert.Equal(64, BitConverter.ToUInt16(frame, 6) & 0x3fff);
+        Assert.Equal(32, BitConverter.ToUInt16(frame, 8) & 0x3fff);
     }
 }

@@ -1,35 +1,42 @@
-// Stand-in for the VP8 encoder of the SIPSorceryMedia.Encoders package (not served here, and no VP8
-// encoder is): it keeps the agent's VP8 fallback path running, but what it returns is a digest of
-// the frame, not VP8 that a viewer could decode.
+// Replacement for the VP8 encoder of the SIPSorceryMedia.Encoders package (not served here), under
+// that package's name, written on top of Sdcb.SimdCodecs.Webp 2.0.0: each frame is encoded as lossy
+// WebP, and the VP8 key frame inside it is what is sent. Key frames only.
+using System.Buffers.Binary;
+using Sdcb.SimdCodecs.Abstractions;
+using Sdcb.SimdCodecs.Webp;
 using SIPSorceryMedia.Abstractions;
 
 namespace SIPSorceryMedia.Encoders;
 
-/// <summary>Turns each BGRA frame into a short payload computed from it; never empty.</summary>
+/// <summary>Turns each BGRA frame into a VP8 key frame, as RTP's VP8 payload carries it.</summary>
 public sealed class VpxVideoEncoder : IDisposable
 {
-    private bool _keyFrameRequested = true;
+    /// <remarks>
+    /// GDI leaves the capture's alpha bytes at 0; Exact keeps the colour under them, which the
+    /// encoder would otherwise replace as invisible. The alpha plane itself is not sent.
+    /// </remarks>
+    private static readonly WebpLossyEncodeOptions Options = new() { Quality = 75, Effort = 0, Exact = true };
 
     /// <summary>
-    /// Returns 9 bytes: 1 for a key frame (the first, or one forced) and 0 otherwise, the width and
-    /// height as 16-bit values, and a 32-bit FNV-1a hash of the pixels.
+    /// Encodes the frame as a WebP file and returns the payload of its <c>VP8 </c> chunk. The chunks
+    /// (4-byte id, 32-bit little-endian size, data padded to an even length) start after the 12-byte
+    /// RIFF/WEBP header; a <c>VP8X</c> or <c>ALPH</c> chunk may come first.
     /// </summary>
     public byte[] EncodeVideo(int width, int height, byte[] sample, VideoPixelFormatsEnum pixelFormat, VideoCodecsEnum codec)
     {
-        var hash = 2166136261;
-        foreach (var b in sample) hash = (hash ^ b) * 16777619;
-        var payload = new byte[9];
-        payload[0] = (byte)(_keyFrameRequested ? 1 : 0);
-        BitConverter.TryWriteBytes(payload.AsSpan(1), (ushort)width);
-        BitConverter.TryWriteBytes(payload.AsSpan(3), (ushort)height);
-        BitConverter.TryWriteBytes(payload.AsSpan(5), hash);
-        _keyFrameRequested = false;
-        return payload;
+        var file = WebpEncoder.EncodeLossy(sample, width, height, PixelFormat.Bgra32, Options, width * 4);
+        for (var at = 12; at + 8 <= file.Length;)
+        {
+            var size = (int)BinaryPrimitives.ReadUInt32LittleEndian(file.AsSpan(at + 4));
+            if (file.AsSpan(at, 4).SequenceEqual("VP8 "u8)) return file.AsSpan(at + 8, size).ToArray();
+            at += 8 + size + (size & 1);
+        }
+        throw new InvalidDataException("The WebP encoder wrote no VP8 chunk.");
     }
 
-    /// <summary>Marks the next frame as a key frame.</summary>
-    public void ForceKeyFrame() => _keyFrameRequested = true;
+    /// <summary>Nothing to do: every frame is already a key frame.</summary>
+    public void ForceKeyFrame() { }
 
-    /// <summary>Nothing to free: the stand-in holds no native state.</summary>
+    /// <summary>Nothing to free: the encoder holds no native state.</summary>
     public void Dispose() { }
 }
