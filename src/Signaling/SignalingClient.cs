@@ -222,10 +222,9 @@ public class SignalingClient
                 SetStatus($"Reconnecting in {backoffSeconds} s...");
                 try
                 {
-                    // Reconnect() can cut the wait short, so the relink is not left
-                    // to an old wait and to the sleep that follows it.
-                    await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(backoffSeconds), _cts.Token),
-                        _wake.WaitAsync(_cts.Token));
+                    // Reconnect() can cut the wait short. A wait that times out takes no later
+                    // release with it, so a relink after it still wakes the loop parked on _wake.
+                    await _wake.WaitAsync(TimeSpan.FromSeconds(backoffSeconds), _cts.Token);
                 }
                 catch (OperationCanceledException)
                 {
