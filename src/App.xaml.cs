@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Resources;
@@ -24,9 +25,7 @@ namespace IxriTro
 
         /// <summary>The agent's version, without build metadata.</summary>
         public static string Version =>
-            (System.Reflection.CustomAttributeExtensions
-                .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>(typeof(App).Assembly)
-                ?.InformationalVersion
+            (typeof(App).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
              ?? typeof(App).Assembly.GetName().Version?.ToString(3)
              ?? "0.0.0")
             .Split('+')[0];
