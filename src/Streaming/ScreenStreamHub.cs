@@ -318,8 +318,8 @@ public static class VideoEncoding
     /// <summary>
     /// The codec the screen is encoded with: H.264 when a usable encoder was found, VP8 otherwise.
     /// </summary>
-    public static SIPSorceryMedia.Abstractions.VideoCodecsEnum Codec =>
-        Choice != null ? SIPSorceryMedia.Abstractions.VideoCodecsEnum.H264 : SIPSorceryMedia.Abstractions.VideoCodecsEnum.VP8;
+    public static VideoCodecsEnum Codec =>
+        Choice != null ? VideoCodecsEnum.H264 : VideoCodecsEnum.VP8;
 
     /// <summary>Find out which encoder will be used, on a background thread, so the first caller is not kept waiting.</summary>
     public static void WarmUp()
@@ -455,7 +455,7 @@ public static class VideoEncoding
                     bgra[i] = (byte)((i / 4 + frame * 37) % 251);
                 }
                 var encoded = encoder.EncodeVideo(ProbeWidth, ProbeHeight, bgra,
-                    SIPSorceryMedia.Abstractions.VideoPixelFormatsEnum.Bgra, SIPSorceryMedia.Abstractions.VideoCodecsEnum.H264);
+                    VideoPixelFormatsEnum.Bgra, VideoCodecsEnum.H264);
                 // One non-empty output within 12 frames is enough to pass. An encoder that buffers
                 // longer than that fails.
                 if (encoded != null && encoded.Length > 0) return true;
@@ -502,7 +502,7 @@ public sealed class ScreenEncoder : IDisposable
     private readonly FFmpegVideoEncoder? _h264;
     private readonly VpxVideoEncoder? _vp8;
 
-    public SIPSorceryMedia.Abstractions.VideoCodecsEnum Codec { get; }
+    public VideoCodecsEnum Codec { get; }
 
     internal ScreenEncoder(VideoEncoding.H264Choice? choice, int width, int height)
     {
@@ -519,12 +519,12 @@ public sealed class ScreenEncoder : IDisposable
             // The peak is twice the target but capped at 12,000,000. A 3840x2160 screen gives
             // 12,000,000 for both.
             _h264.SetBitrate(bitrate, null, null, Math.Min(MaxBitrate, bitrate * 2));
-            Codec = SIPSorceryMedia.Abstractions.VideoCodecsEnum.H264;
+            Codec = VideoCodecsEnum.H264;
         }
         else
         {
             _vp8 = new VpxVideoEncoder();
-            Codec = SIPSorceryMedia.Abstractions.VideoCodecsEnum.VP8;
+            Codec = VideoCodecsEnum.VP8;
         }
     }
 
@@ -532,8 +532,8 @@ public sealed class ScreenEncoder : IDisposable
     {
         // Exactly one of the two encoders exists, decided in the constructor.
         return _h264 != null
-            ? _h264.EncodeVideo(width, height, bgra, SIPSorceryMedia.Abstractions.VideoPixelFormatsEnum.Bgra, SIPSorceryMedia.Abstractions.VideoCodecsEnum.H264)
-            : _vp8!.EncodeVideo(width, height, bgra, SIPSorceryMedia.Abstractions.VideoPixelFormatsEnum.Bgra, SIPSorceryMedia.Abstractions.VideoCodecsEnum.VP8);
+            ? _h264.EncodeVideo(width, height, bgra, VideoPixelFormatsEnum.Bgra, VideoCodecsEnum.H264)
+            : _vp8!.EncodeVideo(width, height, bgra, VideoPixelFormatsEnum.Bgra, VideoCodecsEnum.VP8);
     }
 
     public void ForceKeyFrame()
