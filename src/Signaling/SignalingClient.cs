@@ -693,9 +693,8 @@ public class SignalingClient
             _prompts.Remove(sessionId);
         }
 
-        var app = System.Windows.Application.Current;
         // Dismiss runs on the UI thread that owns the window.
-        app?.Dispatcher.BeginInvoke(window.Dismiss);
+        System.Windows.Application.Current?.Dispatcher.BeginInvoke(window.Dismiss);
     }
 
     /// <summary>
