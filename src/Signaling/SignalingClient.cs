@@ -479,8 +479,8 @@ public class SignalingClient
         }
     }
 
-    /// <summary>Holds one session's entry up to date with the server's picture of it, and
-    /// raises a change only when something the panel would show has actually changed.</summary>
+    /// <summary>Keeps one session's entry up to date with the server's picture of it, and
+    /// tells the panel.</summary>
     private void UpdateConnection(JObject? session)
     {
         if (session == null) return;
