@@ -17,7 +17,7 @@ public partial class ConsentWindow : Window
     private bool _decided;
     public event Action<bool>? Decided;
 
-    public ConsentWindow(string requesterName)
+    public ConsentWindow(string? requesterName)
     {
         InitializeComponent();
         TxtTitle.Text = (string.IsNullOrWhiteSpace(requesterName) ? "A colleague" : requesterName)

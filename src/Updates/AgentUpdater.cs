@@ -163,7 +163,7 @@ public sealed class SignedWebSource : IUpdateSource
         _publicKeySpkiBase64 = publicKeySpkiBase64;
     }
 
-    public async Task<VelopackAssetFeed> GetReleaseFeed(Velopack.Logging.IVelopackLogger logger, string appId, string channel, Guid? stagingId = null, VelopackAsset? latestLocalRelease = null)
+    public async Task<VelopackAssetFeed> GetReleaseFeed(Velopack.Logging.IVelopackLogger logger, string? appId, string channel, Guid? stagingId = null, VelopackAsset? latestLocalRelease = null)
     {
         var name = "releases." + channel + ".json";
         // The changing query keeps caches from serving an older feed or signature. Both requests
