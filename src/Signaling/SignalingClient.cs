@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using IxriTro.Displays;
 using IxriTro.Streaming;
 using IxriTro.WebRTC;
 
@@ -525,16 +526,16 @@ public class SignalingClient
 
     /// <summary>This computer's displays, as seen from the user's session, and an
     /// empty list rather than an error if they cannot be enquired.</summary>
-    internal static List<IxriTro.Displays.DisplayInfo> SafeDisplays()
+    internal static List<DisplayInfo> SafeDisplays()
     {
         try
         {
-            return IxriTro.Displays.DisplayManager.GetDisplays()
-                   ?? new List<IxriTro.Displays.DisplayInfo>();
+            return DisplayManager.GetDisplays()
+                   ?? new List<DisplayInfo>();
         }
         catch
         {
-            return new List<IxriTro.Displays.DisplayInfo>();
+            return new List<DisplayInfo>();
         }
     }
 
@@ -545,7 +546,7 @@ public class SignalingClient
     /// choice, and is left without it.
     /// </summary>
     private static void FillDisplayInfo(ConnectionInfo info, WebRTCController? controller,
-        List<IxriTro.Displays.DisplayInfo> displays)
+        List<DisplayInfo> displays)
     {
         // Only an incoming session gets a display count. Other sessions keep their zero defaults.
         if (info == null || !info.IsIncoming) return;
@@ -739,7 +740,7 @@ public class SignalingClient
                 var screens = 0;
                 try
                 {
-                    screens = Displays.DisplayManager.GetDisplays()?.Count ?? 0;
+                    screens = DisplayManager.GetDisplays()?.Count ?? 0;
                 }
                 catch
                 {
@@ -752,7 +753,7 @@ public class SignalingClient
                     {
                         ["encoder"] = VideoEncoding.DescribeWhenReady(),
                         ["os"] = RuntimeInformation.OSDescription,
-                        ["dpi"] = IxriTro.Program.DpiAwarenessResult,
+                        ["dpi"] = Program.DpiAwarenessResult,
                         ["screens"] = screens,
                         ["agent"] = App.Version,
                     },
