@@ -111,7 +111,7 @@ public sealed class ConnectionPanel : Window
         _tab = new Border
         {
             Width = IconSize, Height = IconSize, CornerRadius = new CornerRadius(23),
-            Background = new SolidColorBrush(Color.FromRgb(255, 255, 255)), BorderBrush = Accent, BorderThickness = new Thickness(2),
+            Background = new SolidColorBrush(Colors.White), BorderBrush = Accent, BorderThickness = new Thickness(2),
             Cursor = System.Windows.Input.Cursors.Hand, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0),
             ToolTip = "Remote connections",
             Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 8, ShadowDepth = 0, Opacity = 0.4 },
